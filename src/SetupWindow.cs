@@ -16,8 +16,8 @@ namespace DaldaTro.Premium {
         readonly HostInfo info;
         readonly RulesDocument[] rules = Program.ResourceJson<RulesDocument[]>("Rules.json");
         readonly List<StackPanel> pages = new List<StackPanel>();
-        readonly Grid middle = new Grid { Margin = new Thickness(24, 0, 24, 0) };
-        readonly ComboBox languages = new ComboBox { Width = 120, HorizontalAlignment = HorizontalAlignment.Left };
+        readonly Grid middle = new Grid { Margin = new Thickness(24, 60, 24, 64) };
+        readonly ComboBox languages = new ComboBox { HorizontalAlignment = HorizontalAlignment.Left };
         readonly StackPanel sections = new StackPanel();
         readonly CheckBox accept = new CheckBox { Content = "I accept the rules" };
         readonly TextBox folderBox = new TextBox { Text = Path.Combine(
@@ -34,47 +34,43 @@ namespace DaldaTro.Premium {
 
         public SetupWindow(string host, bool preview) {
             // Preview, capture and self-test show the pages without ever starting the setup.
-            this.host = preview ? null : host;
-            info = this.host == null ? new HostInfo() : Ask<HostInfo>("--info").GetAwaiter().GetResult();
+            this.host = host = preview ? null : host;
+            info = host == null ? new HostInfo() : Ask<HostInfo>("--info").GetAwaiter().GetResult();
             var panel = new RoundedPanel();
             panel.SetResourceReference(Panel.BackgroundProperty, "PanelBrush");
             Window = new Window {
                 Title = "DaldaTro PRO", Width = 640, Height = 440, ResizeMode = ResizeMode.NoResize,
                 WindowStyle = WindowStyle.None, AllowsTransparency = true, Background = Brushes.Transparent,
-                WindowStartupLocation = WindowStartupLocation.CenterScreen, Content = panel
+                Content = panel
             };
             panel.MouseLeftButtonDown += (sender, e) => Window.DragMove();
-            foreach (var height in new[] { GridLength.Auto, new GridLength(1, GridUnitType.Star), GridLength.Auto })
-                panel.RowDefinitions.Add(new RowDefinition { Height = height });
             panel.Children.Add(Styled(new TextBlock { Text = "DaldaTro PRO" }, "TitleText"));
-            var close = new Button { Content = "✕", Width = 32, Height = 32, Margin = new Thickness(8),
+            var close = new Button { Content = "✕", Margin = new Thickness(8),
                 HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top };
             close.Click += (sender, e) => Window.Close();
             panel.Children.Add(close);
-            Grid.SetRow(middle, 1);
             panel.Children.Add(middle);
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal,
-                HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(24, 12, 24, 18) };
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(24, 18, 24, 18),
+                HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom };
             buttons.Children.Add(back);
             buttons.Children.Add(next);
-            Grid.SetRow(buttons, 2);
             panel.Children.Add(buttons);
 
             var heading = Text("DaldaTro PRO " + info.version);
             heading.FontWeight = FontWeights.Bold;
-            var missing = Text("The installation package is missing beside the setup.");
-            missing.Visibility = this.host != null && !info.packagePresent ? Visibility.Visible : Visibility.Collapsed;
             languages.ItemsSource = rules.Select(rule => rule.locale).ToList();
             languages.SelectionChanged += (sender, e) => SelectLanguage((string)languages.SelectedItem);
-            AddPage(heading, Text($"{info.clientBytes / 1048576.0:0.0} MB, {info.fileCount} files"), missing, languages);
+            AddPage(heading, Text($"{info.clientBytes / 1048576.0:0.0} MB, {info.fileCount} files"), languages);
+            if (host != null && !info.packagePresent)
+                pages[0].Children.Add(Text("The installation package is missing beside the setup."));
 
             accept.Checked += (sender, e) => ShowPage(page);
             accept.Unchecked += (sender, e) => ShowPage(page);
             AddPage(new ScrollViewer { Content = sections, Height = 230 }, accept);
 
             folderBox.TextChanged += (sender, e) => ShowPage(page);
-            var browse = Styled(new Button { Content = "Browse…", IsEnabled = this.host != null,
-                HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) }, "NavButton");
+            var browse = Styled(new Button { Content = "Browse…", IsEnabled = host != null,
+                HorizontalAlignment = HorizontalAlignment.Left }, "NavButton");
             browse.Click += async (sender, e) => {
                 var chosen = await Ask<FolderResult>("--choose-folder", folderBox.Text);
                 if (chosen.selected) folderBox.Text = chosen.path;
@@ -82,8 +78,7 @@ namespace DaldaTro.Premium {
             AddPage(Text("Install folder"), folderBox, browse);
 
             foreach (var component in info.components ?? new ComponentState[0])
-                components.Add(new CheckBox { Content = component.name, Tag = component.id,
-                    IsChecked = component.installed, Margin = new Thickness(0, 0, 0, 6) });
+                components.Add(new CheckBox { Content = component.name, Tag = component.id, IsChecked = component.installed });
             AddPage(components.ToArray());
             AddPage(phase, progress);
             AddPage(result);
@@ -189,10 +184,7 @@ namespace DaldaTro.Premium {
             ShowPage(5);
         }
 
-        /// <summary>
-        /// Starts the host with the answer file put after the first argument, and reads the file once
-        /// the host has exited; the wait runs off the dispatcher so the window stays responsive.
-        /// </summary>
+        // The answer file follows the first argument; the wait runs off the dispatcher.
         Task<T> Ask<T>(params string[] args) {
             var file = TemporaryFile();
             var process = Program.Start(host, new[] { args[0], file }.Concat(args.Skip(1)), false);

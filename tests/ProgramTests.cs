@@ -41,10 +41,7 @@ namespace DaldaTro.Premium.Tests {
             });
         }
 
-        /// <summary>
-        /// WPF does not run under Mono, so the dictionary is read as XML: its root and the x:Key of
-        /// every brush and style that SetupWindow looks up.
-        /// </summary>
+        // WPF does not run under Mono, so the dictionary is read as XML.
         [Fact]
         public void ThemeIsAResourceDictionaryWithTheWindowsKeys() {
             XNamespace presentation = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
