@@ -28,7 +28,7 @@ namespace DaldaTro.Premium {
                 packagePresent = present,
                 clientBytes = files.Sum(file => new FileInfo(file).Length),
                 fileCount = files.Length,
-                components = (present ? Directory.GetDirectories(package) : files).Select(Path.GetFileName)
+                components = (present ? Directory.GetDirectories(package) : new string[0]).Select(Path.GetFileName)
                     .Select(id => new ComponentState { id = id, name = id, installed = ids.Contains(id) }).ToArray()
             };
         }
