@@ -8,8 +8,6 @@ using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows;
 
-using EncodingStream = System.Text.UTF8Encoding;
-
 namespace DaldaTro.Premium {
     internal static class Program {
         /// <summary>
@@ -54,7 +52,7 @@ namespace DaldaTro.Premium {
             var temporary = file + ".tmp";
             var text = Json().Serialize(value);
             // The false argument suppresses the UTF-8 byte order mark.
-            File.WriteAllText(temporary, text, new EncodingStream(false));
+            File.WriteAllText(temporary, text, new UTF8Encoding(false));
             if (File.Exists(file)) File.Replace(temporary, file, null);
             else File.Move(temporary, file);
         }
