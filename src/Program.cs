@@ -50,9 +50,8 @@ namespace DaldaTro.Premium {
             // Writing to a side file first means a reader never sees a half-written target;
             // Replace or Move then swaps it in whole.
             var temporary = file + ".tmp";
-            var text = Json().Serialize(value);
             // The false argument suppresses the UTF-8 byte order mark.
-            File.WriteAllText(temporary, text, new UTF8Encoding(false));
+            File.WriteAllText(temporary, Json().Serialize(value), new UTF8Encoding(false));
             if (File.Exists(file)) File.Replace(temporary, file, null);
             else File.Move(temporary, file);
         }
