@@ -125,7 +125,7 @@ namespace DaldaTro.Premium {
             var ok = true;
             foreach (var rule in rules) {
                 SelectLanguage(rule.locale);
-                for (var i = 0; i < 6; i++) {
+                for (var i = 0; i < pages.Count; i++) {
                     ShowPage(i);
                     await Dispatcher.Yield(DispatcherPriority.ApplicationIdle);
                     var shown = pages[i].IsVisible && pages[i].ActualWidth > 0 && pages[i].ActualHeight > 0
@@ -141,7 +141,7 @@ namespace DaldaTro.Premium {
             Directory.CreateDirectory(folder);
             var files = new List<string>();
             var content = (FrameworkElement)Window.Content;
-            for (var i = 0; i < 6; i++) {
+            for (var i = 0; i < pages.Count; i++) {
                 ShowPage(i);
                 await Dispatcher.Yield(DispatcherPriority.ApplicationIdle);
                 var bitmap = new RenderTargetBitmap((int)content.ActualWidth, (int)content.ActualHeight,
